@@ -15,7 +15,7 @@ public abstract class Fixtures
 
     protected Fixtures()
     {
-        foreach (var folder in new[] { "private", "jukebox", "tools" })
+        foreach (var folder in new[] { "private", "jukebox" })
             if (Directory.Exists(Path.Combine(Root, folder))) Directory.Delete(Path.Combine(Root, folder), true);
         File.Delete(Path.Combine(Root, "version.txt"));
     }
@@ -63,7 +63,7 @@ public abstract class Fixtures
         b.AddRange(Encoding.ASCII.GetBytes("(c)CRI"));
         for (int i = 0; i < frames; i++)
             b.AddRange(new byte[] { 0x00, 0xFF }.Concat(Enumerable.Repeat((byte)0x11, 16)));
-        b.AddRange(new byte[] { 0x80, 0x01 }.Concat(new byte[16]));
+        b.AddRange(new byte[] { 0x80, 0x01, 0x00, 0x0E }.Concat(new byte[14]));
         return b.ToArray();
     }
 

@@ -40,11 +40,6 @@ public abstract class Fixtures
         return (T)target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
     }
 
-    protected static void Set(object target, string field, object value)
-    {
-        target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-    }
-
     protected static object Call(object target, string method, params object[] args)
     {
         var type = target as Type ?? target.GetType();

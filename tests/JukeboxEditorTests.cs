@@ -58,12 +58,18 @@ public class JukeboxEditorTests : Fixtures
         var list = Write("jukebox/assignments.txt", "b.adx\tMINE\tone.adx\n");
         using (var editor = new JukeboxEditor())
         {
+            editor.Show();
             var slots = Get<DataGridView>(editor, "slots");
-            var choices = ((DataGridViewComboBoxColumn)slots.Columns[1]).Items;
-            slots.Rows[0].Cells[1].Value = choices[choices.Count - 1];
+            var count = ((DataGridViewComboBoxColumn)slots.Columns[1]).Items.Count;
+            System.Action<int> pick = index => {
+                slots.CurrentCell = slots.Rows[0].Cells[1];
+                slots.BeginEdit(true);
+                ((ComboBox)slots.EditingControl).SelectedIndex = index;
+            };
+            pick(count - 1);
             Call(editor, "Save");
             Assert.Equal(new[] { "a.adx\tMINE\tone.adx", "b.adx\tMINE\tone.adx" }, File.ReadAllLines(list).Skip(1));
-            slots.Rows[0].Cells[1].Value = choices[0];
+            pick(0);
             Call(editor, "Save");
             Assert.Equal(new[] { "b.adx\tMINE\tone.adx" }, File.ReadAllLines(list).Skip(1));
         }

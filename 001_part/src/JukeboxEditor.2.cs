@@ -169,6 +169,11 @@ class JukeboxEditor : Form
         playsList.ValueType = typeof(Choice);
         slots.Columns.Add(playsList);
         slots.CellValueChanged += SlotEdited;
+        slots.CellParsing += delegate(object s, DataGridViewCellParsingEventArgs e) {
+            // The pick arrives as the text shown; with no ValueMember it becomes its Choice here.
+            e.Value = ChoiceShown(e.Value);
+            e.ParsingApplied = true;
+        };
         slots.CurrentCellDirtyStateChanged += delegate {
             // A drop-down pick is committed at once, so SlotEdited runs on the pick and not when
             // the cell loses focus.
@@ -695,11 +700,20 @@ class JukeboxEditor : Form
         loading = false;
     }
 
+    // The drop-down's entry for a value: the value itself when it is a Choice, else the entry
+    // that shows its text.
+    Choice ChoiceShown(object value)
+    {
+        return value as Choice ?? ((DataGridViewComboBoxColumn)slots.Columns[1]).Items
+            .Cast<Choice>().FirstOrDefault(c => c.ToString() == Convert.ToString(value));
+    }
+
     void SlotEdited(object sender, DataGridViewCellEventArgs e)
     {
         if (loading || e.RowIndex < 0 || e.ColumnIndex != 1) return;
         var file = (string)slots.Rows[e.RowIndex].Tag;
-        var choice = slots.Rows[e.RowIndex].Cells[1].Value as Choice;
+        // Under Mono the cell holds the text shown, not its Choice.
+        var choice = ChoiceShown(slots.Rows[e.RowIndex].Cells[1].Value);
         // Marks the slot so Save writes it, even when it is set back to the game's own music,
         // which removes its line.
         editedSlots.Add(file);

@@ -17,7 +17,7 @@ public abstract class Fixtures
     {
         foreach (var folder in new[] { "private", "jukebox" })
             if (Directory.Exists(Path.Combine(Root, folder))) Directory.Delete(Path.Combine(Root, folder), true);
-        File.Delete(Path.Combine(Root, "version.txt"));
+        foreach (var file in new[] { "version.txt", "VoiceEditor.exe" }) File.Delete(Path.Combine(Root, file));
     }
 
     protected static string Write(string path, string text)

@@ -743,18 +743,23 @@ class JukeboxEditor : Form
             catch (Exception e) { error = e.Message; }
             // Every Play and Stop raises playId. A track that finishes loading after a newer Play
             // or a Stop finds its id out of date and is dropped, so it never plays over the newer
-            // choice.
-            BeginInvoke((Action)(() => {
-                if (id != playId) return;
-                if (wav == null)
-                {
-                    status.Text = "Cannot play " + track.Name + ": " + error;
-                    return;
-                }
-                player = new SoundPlayer(new MemoryStream(wav));
-                player.Play();
-                status.Text = "Playing " + track.Name + "  (" + track.File + ")";
-            }));
+            // choice. A window closed meanwhile makes BeginInvoke throw InvalidOperationException,
+            // which is swallowed: nothing is left to play into.
+            try
+            {
+                BeginInvoke((Action)(() => {
+                    if (id != playId) return;
+                    if (wav == null)
+                    {
+                        status.Text = "Cannot play " + track.Name + ": " + error;
+                        return;
+                    }
+                    player = new SoundPlayer(new MemoryStream(wav));
+                    player.Play();
+                    status.Text = "Playing " + track.Name + "  (" + track.File + ")";
+                }));
+            }
+            catch (InvalidOperationException) { }
         });
         worker.IsBackground = true;
         worker.Start();

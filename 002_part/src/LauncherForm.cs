@@ -321,9 +321,11 @@ internal class LauncherForm : Form
             try { version = Updater.Run(install ? "install" : "check"); }
             catch (Exception ex) { error = ex.Message; }
 
-            // BeginInvoke needs a window handle; without one the result is dropped. Quiet runs
-            // pass no error, so a failed start-up check stays silent.
-            if (IsHandleCreated) BeginInvoke(new Action(delegate { FinishUpdate(install, version, quiet ? null : error, quiet); }));
+            // BeginInvoke needs a window handle; without one, or when the window closes after the
+            // check and BeginInvoke throws, the result is dropped. Quiet runs pass no error, so a
+            // failed start-up check stays silent.
+            try { if (IsHandleCreated) BeginInvoke(new Action(delegate { FinishUpdate(install, version, quiet ? null : error, quiet); })); }
+            catch (InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 

@@ -234,11 +234,11 @@ internal class LauncherForm : Form
         chooseGame = new Row { Label = "Disc 2 ISO", Info = SourceName(), Action = "game" };
         updateRow = new Row { Label = "Update", Info = UpdateStatus(), Action = "update" };
         checkAtStart = new Row { Label = "Check At Start", Info = "Looks for a newer release when the launcher opens", Names = new[] { "Off", "On" }, Index = Game.Bool(settings, "checkUpdates", true) ? 1 : 0, Default = 1 };
-        var build = new Row { Label = "Build", Info = "Lifts and compiles the game from your ISO; takes about 10 minutes", Action = "build" };
+        var buildRow = new Row { Label = "Build", Info = "Lifts and compiles the game from your ISO; takes about 10 minutes", Action = "build" };
         importRow = new Row { Label = "Import Disc", Info = "Choose or drop your Dead or Alive 3 or 4 ISO to add its music; DOA4 adds the hit voices too", Action = "import" };
         pages = new[]
         {
-            new Page { Name = "GAME", Info = BuildStatus(), Rows = new[] { new Row { Label = "Start Game", Info = "Saves these settings and starts the game", Action = "play" }, chooseGame, build } },
+            new Page { Name = "GAME", Info = BuildStatus(), Rows = new[] { new Row { Label = "Start Game", Info = "Saves these settings and starts the game", Action = "play" }, chooseGame, buildRow } },
             new Page { Name = "VIDEO", Info = "Sets resolution, anti-aliasing, sharpening, ambient occlusion, screen shape, renderer, VRR, frame rate and the intro movies", Rows = PageRows(resolution, msaa, smaa, sharpen, ao, screen, renderer, vrr, frameRate, intro) },
             new Page { Name = "AUDIO", Info = "Choose the output, import DOA4 hit voices from your ISO, or edit your clips", Rows = PageRows(surround, voiceSetting, new Row { Label = "Import DOA4 Voices", Info = "Choose your Dead or Alive 4 ISO; your existing clip selections are kept", Action = "voices" }, new Row { Label = "Edit Voices", Info = "Pick each fighter's hit and KO clips and tune how often they play", Action = "voice-editor" }) },
             new Page { Name = "GAMEPLAY", Info = "Chooses the unlocks, CPU costumes, free camera, dedication card and texture dumping", Rows = PageRows(
@@ -419,7 +419,7 @@ internal class LauncherForm : Form
 
     static void Shadowed(Graphics g, string text, Font font, Brush brush, RectangleF rect, StringFormat format, int d)
     {
-        g.DrawString(text, font, new SolidBrush(Rgb(Side, 22, 18, 220)), new RectangleF(rect.X + d, rect.Y + d, rect.Width, rect.Height), format);
+        g.DrawString(text, font, new SolidBrush(Rgb(30, 22, 18, 220)), new RectangleF(rect.X + d, rect.Y + d, rect.Width, rect.Height), format);
         g.DrawString(text, font, brush, rect, format);
     }
 
@@ -473,7 +473,7 @@ internal class LauncherForm : Form
         g.FillPath(Brushes.White, DiscordLogo(badge.X + 10, cy - 8, 16));
         float x = badge.X + 10 + 16 + 7;
         float textY = cy - badgeFont.GetHeight(g) / 2;
-        for (int i = 0; i < 7; i++)
+        for (int i = 0; i < widths.Length; i++)
         {
             g.DrawString("DISCORD"[i].ToString(), badgeFont, Brushes.White, x, textY, typographic);
             x += widths[i];
@@ -518,7 +518,7 @@ internal class LauncherForm : Form
         // 960×540 coordinates. Hit tests therefore need LayoutPoint, and before the first paint
         // they are null or empty.
         caps = new RectangleF[3];
-        float rightEdge = W - 30;
+        float rightEdge = W - Side;
         // Buttons are laid out right to left; index 2 is close, 1 fullscreen, 0 minimise, matching
         // PressCap. From 930 the left edges come out at 908, 880 and 852, so the badge ends at
         // 840.
@@ -552,7 +552,7 @@ internal class LauncherForm : Form
             x -= 16;
         }
 
-        float right = W - 30 - 14, twoW = g.MeasureString("2", bigFont).Width;
+        float right = W - Side - 14, twoW = g.MeasureString("2", bigFont).Width;
         Shadowed(g, "2", bigFont, Chrome(60, 72), new RectangleF(0, 60, right, 74), far, 3);
         Shadowed(g, "DEAD OR ALIVE", logoFont, Chrome(78, 44), new RectangleF(0, 78, right - twoW + 4, 46), far, 3);
         Shadowed(g, "ULTIMATE", ultimateFont, Chrome(124, 30), new RectangleF(0, 124, right - 4, 30), far, 2);
@@ -573,7 +573,7 @@ internal class LauncherForm : Form
             if (used + gap * (pages.Length - 1) <= available || size <= 10) break;
             // Only fonts made in this loop are disposed; tabFont is shared and reused on every
             // paint.
-            if ((object)tabUse != (object)tabFont) tabUse.Dispose();
+            if (tabUse != tabFont) tabUse.Dispose();
             tabUse = new Font("Arial", size - 1, FontStyle.Bold | FontStyle.Italic, GraphicsUnit.Pixel);
         }
 
@@ -589,7 +589,7 @@ internal class LauncherForm : Form
                 g.FillRectangle(new LinearGradientBrush(new RectangleF(tx - 1, 0, w + 2, 1), Rgb(247, 220, 181), Rgb(201, 138, 85), 0f), tx, TabY + TabH, w, 3);
             tx += w + spare;
         }
-        if ((object)tabUse != (object)tabFont) tabUse.Dispose();
+        if (tabUse != tabFont) tabUse.Dispose();
         g.DrawLine(rule, Inset, TabY + TabH + 9, PanelW - Inset, TabY + TabH + 9);
 
         var page = pages[menu];
@@ -614,12 +614,12 @@ internal class LauncherForm : Form
             else
             {
                 string value = r.Names[r.Index].ToUpperInvariant();
-                float right2 = PanelW - Side - 15, w = g.MeasureString(value, menuFont).Width;
-                float left = right2 - w;
+                float valueRight = PanelW - Side - 15, w = g.MeasureString(value, menuFont).Width;
+                float left = valueRight - w;
                 Color triangle = selected ? orange : Rgb(241, 197, 143, 130);
                 if (r.Index > 0) Arrow(g, left - 6, textY, -1, 0, triangle);
-                if (r.Index < r.Names.Length - 1) Arrow(g, right2 + 6, textY, 1, 0, triangle);
-                g.DrawString(value, menuFont, new SolidBrush(selected ? Color.White : Rgb(232, 222, 212)), new RectangleF(left, y, right2 - left, RowH), near);
+                if (r.Index < r.Names.Length - 1) Arrow(g, valueRight + 6, textY, 1, 0, triangle);
+                g.DrawString(value, menuFont, new SolidBrush(selected ? Color.White : Rgb(232, 222, 212)), new RectangleF(left, y, valueRight - left, RowH), near);
                 // Clicking the left or right half of the value steps it down or up.
                 values[i] = new RectangleF(left - 17, y, PanelW - Side - 2 - left + 17, RowH);
             }
@@ -659,8 +659,7 @@ internal class LauncherForm : Form
         // thread with the result.
         if (game == null)
         {
-            string checkedPath = iso;
-            DetectDiscAsync(checkedPath, delegate (string result) { ImportDisc(checkedPath, result); });
+            DetectDiscAsync(iso, delegate (string result) { ImportDisc(iso, result); });
             return;
         }
         if (game != "doa3" && game != "doa4") { notice = "Choose a Dead or Alive 3 or 4 disc to import."; return; }

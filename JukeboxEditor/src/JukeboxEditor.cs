@@ -367,9 +367,8 @@ class JukeboxEditor : Form
             album.Tracks.Add(track);
         }
         // Every remaining track then follows in archive order, named from its file name.
-        foreach (var raw_track in raw)
+        foreach (var track in raw)
         {
-            var track = raw_track;
             if (used.Contains(track.File) || track.Seconds < 1) continue;
             used.Add(track.File);
             track.Name = StemLabel(track.File);
@@ -606,11 +605,11 @@ class JukeboxEditor : Form
                 var head = new byte[32];
                 stream.Seek(track.Offset, SeekOrigin.Begin);
                 stream.Read(head, 0, head.Length);
-                int format, rate; long samples;
+                int channels, rate; long samples;
                 // A header that is not recognised, or a file that cannot be read, gives 0. That
                 // shows as "?". DOA2U drops such tracks, and DOA1U drops them when they are
                 // unnamed.
-                if (!Adx.Header(head, out format, out rate, out samples)) return 0;
+                if (!Adx.Header(head, out channels, out rate, out samples)) return 0;
                 // For example, 2,646,000 samples at 44,100 per second is 60 seconds.
                 return (double)samples / rate;
             }
